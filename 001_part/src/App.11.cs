@@ -29,7 +29,7 @@ partial class App
 
     [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
     [SuppressMessage("Microsoft.Reliability", "CA2000:DisposeObjectsBeforeLosingScope")]
-    async void SelfTestAsync(string source, string snapshot, string report)
+    async void VerifyVideo(string source, string snapshot, string report)
     {
         string result;
         try

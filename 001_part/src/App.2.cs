@@ -102,7 +102,7 @@ partial class App {
     }
 
     void UpdateCount() {
-        EnrichQueue();
+        ReadQueuedTags();
         Text("Count",tracks.Count+" á lista");
         Text("ListSummary",tracks.Count+" á listanum · "+tracks.Count(t=>t.Kind=="HLJÓÐ"||t.Kind=="STREYMI")+" lög / streymi · "+tracks.Count(t=>t.Kind=="MYNDSKEIÐ")+" myndskeið · "+tracks.Count(t=>t.Kind=="MYND")+" myndir · "+tracks.Count(t=>t.Kind=="DISKUR")+" diskar");
         Get<TextBlock>("Empty").Visibility=tracks.Count==0?Visibility.Visible:Visibility.Collapsed;
@@ -213,7 +213,7 @@ partial class App {
         Text("StageTrack",tracks[index].Name);
         Text("HeroTitle",tracks[index].Name);
         Text("HeroDetail",tracks[index].Detail);
-        if(tracks[index].Kind=="STREYMI")StartStreamHeaders(tracks[index].Source);
+        if(tracks[index].Kind=="STREYMI")WriteStreamNoticeAsync(tracks[index].Source);
         if(stillImage) {
             Text("NowState","Mynd til sýnis");
             Text("HeroTime","Mynd · veldu næsta miðil til að halda áfram");
@@ -270,7 +270,7 @@ partial class App {
         if(closing||stillImage || tagWriteInProgress)return;
         TickPlaybackTools();
         if(videoInput!=null)videoInput.Refresh();
-        ProtectAudio();
+        ProtectAudioSession();
         PollStreamInfo();
         var state=VLC.libvlc_media_player_get_state(vlc.Player);
         // For streams, a requested pause is applied as soon as playback starts, and any pending

@@ -65,53 +65,16 @@ partial class App {
   CheckBox check=Get<CheckBox>("AutoUpdate");check.IsChecked=!System.IO.File.Exists(DisabledFile);
   // The folder is created before either branch because disabling writes the marker file there.
   // Turning updates off drops a pending install unless the user asked for it manually.
-  check.Click+=delegate{Safe(delegate{System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(DisabledFile));if(AutoUpdates){if(System.IO.File.Exists(DisabledFile))System.IO.File.Delete(DisabledFile);Text("Status","Sjálfvirkar uppfærslur virkar.");CheckUpdates(false);}else{System.IO.File.WriteAllText(DisabledFile,"disabled");if(!manualPending){pendingInstaller=null;pendingRelease=null;}Text("Status","Sjálfvirkar uppfærslur óvirkar.");}});};
-  Click("UpdateCheck",delegate{CheckUpdates(true);});
+  check.Click+=delegate{Safe(delegate{System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(DisabledFile));if(AutoUpdates){if(System.IO.File.Exists(DisabledFile))System.IO.File.Delete(DisabledFile);Text("Status","Sjálfvirkar uppfærslur virkar.");CheckForUpdates(false);}else{System.IO.File.WriteAllText(DisabledFile,"disabled");if(!manualPending){pendingInstaller=null;pendingRelease=null;}Text("Status","Sjálfvirkar uppfærslur óvirkar.");}});};
+  Click("UpdateCheck",delegate{CheckForUpdates(true);});
   // The first automatic check fires 18 s after start. After that, the tick widens the interval to
   // 6 hours.
   updateTimer=new DispatcherTimer{Interval=TimeSpan.FromSeconds(18)};
-  updateTimer.Tick+=delegate(object sender,EventArgs e){updateTimer.Interval=TimeSpan.FromHours(6);if(AutoUpdates)CheckUpdates(false);};updateTimer.Start();
+  updateTimer.Tick+=delegate(object sender,EventArgs e){updateTimer.Interval=TimeSpan.FromHours(6);if(AutoUpdates)CheckForUpdates(false);};updateTimer.Start();
   // The installer runs on close only if it is still verified and was either requested manually or
   // automatic updates remain on. --wait-pid hands over this process id. Failures go to
   // last-install-error.txt, and the inner catch keeps closing from throwing.
   window.Closed+=delegate{updateTimer.Stop();if(pendingInstaller==null||pendingRelease==null||(!manualPending&&!AutoUpdates))return;try{if(!UpdateFiles.Verify(pendingInstaller,pendingRelease))return;Process.Start(new ProcessStartInfo(pendingInstaller,"--install-silent --wait-pid "+Process.GetCurrentProcess().Id){UseShellExecute=true,Verb="runas"});}catch(Exception error){try{System.IO.Directory.CreateDirectory(UpdateDirectory);System.IO.File.WriteAllText(System.IO.Path.Combine(UpdateDirectory,"last-install-error.txt"),error.Message);}catch{}}};
- }
- /// <summary>
- /// This is async void, so every failure must be caught here. latestValue stays "-" when the
- /// release query fails.
- /// </summary>
- async void CheckUpdates(bool manual) {
-  try{
-   string current=InstalledVersion(),latestValue="-";
-   ReleaseInfo release=null;
-   await Task.Run(delegate{
-    var api=new System.Net.WebClient();api.Headers.Add("User-Agent","Alroza Spilarinn");
-    JsonValue document=JsonParser.Parse(api.DownloadString(new Uri("https://api.github.com/repos/example-owner/application/releases/latest")));
-    latestValue=document.String("tag_name").TrimStart('v');
-    release=UpdateFiles.Installer(document,latestValue);
-   });
-   var client=new System.Net.WebClient();client.Headers.Add("User-Agent","Alroza Spilarinn");
-   // A result of zero or less means the installed version is the same or newer, so any earlier
-   // pending install is discarded.
-   if(CompareVersions(latestValue,current)<=0){pendingInstaller=null;pendingRelease=null;Text("UpdateStatus","Þú ert með nýjustu útgáfu.");UpdateDecision(current,latestValue,"current",manual);return;}
-   if(release==null)throw new Exception("Uppfærslan virðist ekki innihalda gildan Setup `.exe` fyrir þessa tölvu.");
-   System.IO.Directory.CreateDirectory(UpdateDirectory);string exe=System.IO.Path.Combine(UpdateDirectory,release.Name);
-   // An existing file that no longer verifies is deleted, so a partial or altered download is
-   // fetched again below.
-   if(System.IO.File.Exists(exe)&&!UpdateFiles.Verify(exe,release)){UpdateFiles.TryWithRetries(delegate{System.IO.File.Delete(exe);});}
-   // The download goes to a temp path and is verified before it is moved onto exe, so exe only
-   // ever holds a verified file. Released is called after the move so that disposing temp does not
-   // delete the published file.
-   if(!System.IO.File.Exists(exe)){await Task.Run(delegate{using(var temp=UpdateFiles.NewTempPath(UpdateDirectory)){client.DownloadFile(new Uri(release.Url),temp.Path);UpdateFiles.VerifyDownload(temp.Path,release);UpdateFiles.TryWithRetries(delegate{var moved=UpdateFiles.TryMoveWithRetries(temp.Path,exe,TimeSpan.FromSeconds(30));temp.Released();if(!moved)throw new System.IO.IOException("Could not publish verified update.");});}});}
-   // The download still happens when automatic updates are off. Only the install is withheld, and
-   // the user is told a version is available.
-   if(!AutoUpdates && !manual) { pendingInstaller=null;pendingRelease=null; Text("UpdateStatus","Ný útgáfa ("+latestValue+") er í boði.");UpdateDecision(current,latestValue,"pending-disabled",manual);return; }
-   pendingInstaller=exe;pendingRelease=release;manualPending=manual;
-   Text("UpdateStatus",manual?"Alroza Spilarinn er að uppfæra.":"Ný útgáfa ("+latestValue+") hlaðin niður. Gildir við næstu ræsingu.");
-   // A manual check starts the installer immediately with elevation. An automatic check leaves it
-   // for the close handler.
-   UpdateDecision(current,latestValue,manual?"start-now":"next-launch",manual);if(manual)System.Diagnostics.Process.Start(new ProcessStartInfo(exe,"--install-silent --wait-pid "+System.Diagnostics.Process.GetCurrentProcess().Id){UseShellExecute=true,Verb="runas"});
-  }catch{Text("UpdateStatus","Get ekki sótt uppfærsluupplýsingar.");if(manual)UpdateDecision(InstalledVersion(),"-","error",manual);}
  }
 
  void DefaultArtwork() {
@@ -129,10 +92,10 @@ partial class App {
   if(current<0 || current>=tracks.Count || DateTime.UtcNow<nextMetadata)return;nextMetadata=DateTime.UtcNow.AddSeconds(1);
   // Local tags are requested once per media generation. After that, only the player's metadata is
   // applied.
-  if(tracks[current].Kind!="STREYMI"){if(!localInfoRequested){localInfoRequested=true;LoadLocalInfo(tracks[current].Source,mediaGeneration);}ApplyLocalInfo(vlc.Metadata());return;}
+  if(tracks[current].Kind!="STREYMI"){if(!localInfoRequested){localInfoRequested=true;WriteLocalMetadataAsync(tracks[current].Source,mediaGeneration);}ApplyLocalInfo(vlc.Metadata());return;}
   // Stream metadata is read only while the player is playing (3) or paused (4).
   int state=VLC.libvlc_media_player_get_state(vlc.Player);if(state!=3&&state!=4)return;
-  try{RefreshAlrozaStation(tracks[current].Source);ApplyStreamInfo(vlc.Metadata());}catch(Exception){}
+  try{WriteAlrozaStatusAsync(tracks[current].Source);ApplyStreamInfo(vlc.Metadata());}catch(Exception){}
  }
  void ApplyStreamInfo(StreamSnapshot snapshot) {
   if(current<0 || current>=tracks.Count)return;
@@ -191,14 +154,6 @@ partial class App {
   }catch(Exception){}
  }
  void ResetAlrozaStation() { alrozaStation=null;nextAlrozaStatus=DateTime.MinValue; }
- async void RefreshAlrozaStation(string source){
-  // The 10 s throttle is reserved before the await, so overlapping polls do not resolve the
-  // station twice.
-  if(current<0 || current>=tracks.Count || tracks[current].Source!=source || DateTime.UtcNow<nextAlrozaStatus)return;nextAlrozaStatus=DateTime.UtcNow.AddSeconds(10);
-  // The track is checked again after the await, so a station resolved for a stream the user
-  // already left is discarded.
-  string healthUrl;AlrozaStation station=await StreamMetadataClient.Resolve(source,out healthUrl);if(current>=0 && current<tracks.Count && tracks[current].Source==source && StreamMetadataClient.IsStation(source))alrozaStation=station;
- }
  void MergeAlrozaStation(StreamSnapshot snapshot){
   // A resolved station always replaces the heading name. The other fields only fill empty slots.
   if(alrozaStation==null)return;AlrozaStation station=alrozaStation;snapshot.Values[0]=station.station;

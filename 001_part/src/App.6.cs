@@ -36,7 +36,7 @@ partial class App{
    var seekSlider=new Slider{Minimum=0,Maximum=1000,IsMoveToPointEnabled=true,Template=ClassicSlider()};seekSlider.SetBinding(Slider.ValueProperty,new Binding("Value"){Source=seek,Mode=BindingMode.TwoWay});WireSeek(seekSlider);ClassicAt(seekSlider,16,72,249,11);
    // Play resumes a paused player and only starts playback from other non-playing states, so
    // pressing it while playing does nothing. Pause toggles only while playing or paused.
-   Action[] actions={()=>Next(-1),()=>{int st=VLC.libvlc_media_player_get_state(vlc.Player);if(st==(int)MediaState.Paused){VLC.libvlc_media_player_pause(vlc.Player);}else if(st!=(int)MediaState.Playing){Toggle();}},()=>{int st=VLC.libvlc_media_player_get_state(vlc.Player);if(st==(int)MediaState.Playing||st==(int)MediaState.Paused){VLC.libvlc_media_player_pause(vlc.Player);}},()=>Get<Button>("Stop").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)),()=>Next(1),Open};
+   Action[] actions={()=>Next(-1),()=>{int st=VLC.libvlc_media_player_get_state(vlc.Player);if(st==(int)LibVLCState.Paused){VLC.libvlc_media_player_pause(vlc.Player);}else if(st!=(int)LibVLCState.Playing){Toggle();}},()=>{int st=VLC.libvlc_media_player_get_state(vlc.Player);if(st==(int)LibVLCState.Playing||st==(int)LibVLCState.Paused){VLC.libvlc_media_player_pause(vlc.Player);}},()=>Get<Button>("Stop").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)),()=>Next(1),Open};
    string[] icons={"⏮","▶","Ⅱ","■","⏭","⏏"},tips={"Fyrra","Spila","Hlé","Stöðva","Næsta","Opna"};
    for(int i=0;i<6;i++){int ix=i;var b=new Button{Padding=new Thickness(0),BorderThickness=new Thickness(0),Background=Brushes.Transparent,ToolTip=tips[i],FontSize=12};
     // The first five buttons sit in a row 23 units apart; the sixth, eject, is placed separately
@@ -62,85 +62,6 @@ partial class App{
   if(document.Duration.TotalSeconds>0)parts.Add(Clock((long)document.Duration.TotalMilliseconds));
   return string.Join(" · ",parts);
  }
- async void EnrichQueue(){
-  Track pendingProgress=null;long progressElapsed=1000;
-  while(!closing){
-   if(pendingProgress==null){
-    // Picks the first track that still needs a duration or metadata and is not already being
-    // loaded; when none is left the loop ends, so the queue stops once everything is filled in.
-    pendingProgress=tracks.FirstOrDefault(t=>(t.NeedsMetadata||t.NeedsProgress)&&!t.MetadataLoading&&!t.ProgressLoading);
-    if(pendingProgress==null)return;
-   }
-   try{
-    var progressPending=pendingProgress.NeedsProgress&&!pendingProgress.ProgressLoading;
-    var metadataPending=pendingProgress.NeedsMetadata&&!pendingProgress.MetadataLoading;
-    var changedTrack=progressPending;var changedMetadata=metadataPending;
-    var trackName=pendingProgress.Name;
-    // Each track that needs progress gets a RunningTime seed that grows by 1000 per track handled
-    // in this run, starting from 1000: the first gets 1000, the second 2000, and so on.
-    if(progressPending){pendingProgress.ProgressLoading=true;pendingProgress.Time=Track.RunningTime(trackName,progressElapsed);changedTrack=true;progressElapsed+=1000;}
-    if(metadataPending)pendingProgress.MetadataLoading=true;
-    await Task.Run(()=>{
-     if(progressPending){
-      // Duration comes from TagLib; any failure records zero so the track no longer reports
-      // NeedsProgress and is not picked again.
-      try{var file=TagLib.File.Create(pendingProgress.Source);pendingProgress.SetDuration((long)file.Properties.Duration.TotalMilliseconds);}
-      catch(Exception){pendingProgress.SetDuration(0);}
-     }
-     if(metadataPending){
-      if(MediaSources.IsStream(pendingProgress.Source)){
-       MediaSources.ValidateStream(pendingProgress.Source);
-       pendingProgress.SetMetadata(Media.StationFromUrl(pendingProgress.Source).Name,null);
-      } else {
-       var document=Catalog.ReadTags(pendingProgress.Source);
-       var detail=TagDetail(document);pendingProgress.SetMetadata(document.Title,detail.Length>0?detail:null);
-      }
-     }
-    });
-    if(changedTrack)Invalidate("PlaylistItems");
-    // Metadata change is reported only when metadata was actually requested for this track.
-    if(!metadataPending)changedMetadata=false;
-    if(changedMetadata)Update("NowDetail");
-    pendingProgress=null;
-   } catch(Exception error){
-    // On failure the track still gets a duration of zero and a fallback name, so it leaves the
-    // pending set instead of being retried forever.
-    if(pendingProgress.NeedsProgress)pendingProgress.SetDuration(0);
-    if(pendingProgress.NeedsMetadata)pendingProgress.SetMetadata(MediaSources.IsStream(pendingProgress.Source)?"Straumur":Path.GetFileNameWithoutExtension(pendingProgress.Source),"Lýsigögn ekki læsileg: "+error.Message);
-    pendingProgress=null;
-   }
-  }
- }
- async void LoadLocalInfo(string source,int generation){
-  StreamSnapshot snapshot=null;TagDocument document=null;
-  try{
-   await Task.Run(()=>{
-    // A cue entry is read through its underlying audio file, except for .wtv sources, which go to
-    // the plain tag read. Track number, artist and title are then taken from the cue sheet itself.
-    if(CueItem.TryDecode(source,out var cue)&&Path.GetExtension(cue.Source).ToLowerInvariant()!=".wtv"){
-     snapshot=Media.AudioInput(cue.Source);
-     document=Catalog.ReadCueAlbumTags(cue.Source);
-     snapshot.Values[8]=cue.Track.ToString("00");snapshot.Values[3]=cue.Artist;
-     snapshot.Values[0]=cue.Title;
-    }else document=Catalog.ReadTags(source);
-   });
-  }catch(Exception error){
-   // If tags could not be read, engine info for the source is used instead and the error text is
-   // kept in slot 18. If tags were read but a later step failed, the document is dropped.
-   snapshot=document==null?Media.AudioInput(source):null;document=null;
-   if(snapshot!=null)snapshot.Values[18]=error.Message;
-  }
-  // A newer media change bumps mediaGeneration while the tag read runs; results for an older track
-  // are dropped so they cannot overwrite the current track's info.
-  if(generation!=mediaGeneration)return;
-  localTagDocument=document;
-  if(snapshot==null){
-   // With no engine snapshot, a minimal one is built from the file name so ApplyLocalInfo always
-   // has something to show.
-   snapshot=new StreamSnapshot{InputClass="file",MimeType="audio/file",Values={{0,Path.GetFileNameWithoutExtension(source)},{15,""},{17,"0"},{18,document==null?"":document.Message}}};
-  }
-  ApplyLocalInfo(snapshot);
- }
  void ApplyLocalInfo(StreamSnapshot snapshot){
   if(current<0||current>=tracks.Count)return;
   var source=tracks[current].Source;
@@ -163,7 +84,7 @@ partial class App{
   if(localTagDocument?.Cover==null&&art.Length>0&&art!=localArtKey){localArtKey=art;LoadLocalEngineArt(art,mediaGeneration,artworkRevision);}
  }
  async void LoadLocalEngineArt(string art,int generation,int revision){
-  try{var bitmap=await Task.Run(()=>MediaDecoders.ImageBitmap(art));
+  try{var bitmap=await Task.Run(()=>StreamArtwork.Load(art));
    // The bitmap is applied only if the track, the artwork revision and the requested art key are
    // all unchanged since the load began; otherwise a slow decode would replace newer artwork.
    // Freezing lets the bitmap created on a worker thread be used by the UI thread.
@@ -185,26 +106,9 @@ partial class App{
   if(current<0||current>=tracks.Count){Text("Status","Veldu og spilaðu lag til að skoða upplýsingar.");return;}
   infoSource=tracks[current].Source;
   var editor=new MediaInfoEditor(window,infoSource,streamSnapshot??vlc.Metadata(),Get<Image>("HeroBrand").Source);
-  infoWindow=editor;infoText=editor.TechnicalText;infoImage=editor.CoverImage;editor.SaveTags=SaveMediaTags;
+  infoWindow=editor;infoText=editor.TechnicalText;infoImage=editor.CoverImage;editor.SaveTags=SaveTags;
   editor.Closed+=(s,e)=>{infoWindow=null;infoText=null;infoImage=null;infoSource="";};
   editor.Show();
- }
- async Task<string> SaveMediaTags(TagDocument document,Dictionary<string,string> edits,bool coverChanged,byte[] cover){
-  string changed="";
-  changed=await Task.Run(()=>{
-   changed=MediaTags.Save(document,edits,coverChanged,cover);
-   // For a cue entry, the tags are also written to the underlying audio file. A failure there is
-   // appended to the result message instead of being thrown, because the first save has already
-   // happened.
-   if(CueItem.TryDecode(document.Source,out var cue)){
-    var source=cue.Source;try{edits["Engine"]=Media.AudioInput(source).At(2);}catch(Exception error){edits["Engine"]="VLC fallback: "+error.Message;}
-    try{MediaTags.Save(Catalog.ReadTags(source),edits,coverChanged,cover);}catch(Exception error){return changed+" Hljóðskrá breyttist ekki: "+error.Message;}
-   }
-   return changed;
-  });
-  // Reloads the info only if the edited source is still the one playing.
-  if(current>=0&&current<tracks.Count&&tracks[current].Source==document.Source)LoadLocalInfo(document.Source,mediaGeneration);
-  return changed;
  }
  string SettingsPath{get{return Path.Combine(Path.GetDirectoryName(sessionPath),"settings.json");}}
  void ReadStartupSettings(){
@@ -280,10 +184,10 @@ partial class App{
   return File.Exists(source)&&!MediaSources.IsPlaylist(source)&&!new[]{".wsz",".wal",".skagaskin"}.Contains(Path.GetExtension(source).ToLowerInvariant());
  }
  void Save(){
-  try{int mediaState=vlc==null?(int)MediaState.Nothing:VLC.libvlc_media_player_get_state(vlc.Player);bool resume=startupSettings.ResumeLastPlayback;
+  try{int mediaState=vlc==null?(int)LibVLCState.Nothing:VLC.libvlc_media_player_get_state(vlc.Player);bool resume=startupSettings.ResumeLastPlayback;
    // Without resume, an empty queue and index -1 are stored, so the next start opens empty while
    // the volume is still kept.
-   Session session=new Session{Queue=resume?tracks.Select(t=>t.Source).ToArray():new string[0],Volume=(int)volume.Value,Current=resume?current:-1,Position=resume&&current>=0?Math.Max(0,vlc.Time):0,WasPlaying=mediaState==(int)MediaState.Playing,HadMedia=mediaState==(int)MediaState.Playing||mediaState==(int)MediaState.Paused};
+   Session session=new Session{Queue=resume?tracks.Select(t=>t.Source).ToArray():new string[0],Volume=(int)volume.Value,Current=resume?current:-1,Position=resume&&current>=0?Math.Max(0,vlc.Time):0,WasPlaying=mediaState==(int)LibVLCState.Playing,HadMedia=mediaState==(int)LibVLCState.Playing||mediaState==(int)LibVLCState.Paused};
    Directory.CreateDirectory(Path.GetDirectoryName(sessionPath));
    var temporaryPath=sessionPath+".tmp";
    using(var output=File.Create(temporaryPath)) new DataContractJsonSerializer(typeof(Session)).WriteObject(output,session);
@@ -315,18 +219,6 @@ partial class App{
     pauseAfterSeek=!session.WasPlaying;
    }
   }catch(Exception error){Text("Status","Síðasta spilun gat ekki hlaðist: "+error.Message);}
- }
- async void ProtectAudio(){
-  // Waits 900 ms so the player has time to create its video output before the check; nothing runs
-  // if the window is closing.
-  await Task.Delay(900);if(closing)return;
-  try{
-   // A still image is decoded once and the flag is cleared, so later calls take the video-frame
-   // branch.
-   string key="";if(stillImage){var image=MediaDecoders.ImageBitmap(tracks[current].Source);image.Freeze();stillImage=false;Get<Image>("VideoImage").Source=image;if(streamSnapshot!=null)ApplyMediaArtwork(image,streamSnapshot.At(16));key="image";}
-   else if(vlc!=null&&VLC.libvlc_media_player_has_vout(vlc.Player)!=0){var image=await Task.Run(()=>vlc.VideoSnapshot());if(closing)return;if(image!=null){Get<Image>("VideoImage").Source=image;if(streamSnapshot!=null)ApplyMediaArtwork(image,streamSnapshot.At(16));key="frame";}}
-   SetVideo(key.Length>0);
-  }catch(Exception error){Text("Status","Myndsýn hvarf úr hljóðleiðinni: "+error.Message);}
  }
  void InitVideoInput(){
   // The callback comes from outside the UI thread, so work is marshalled through the dispatcher,

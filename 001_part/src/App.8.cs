@@ -116,7 +116,9 @@ internal partial class App
     {
         StackPanel content; Window dialog = AdvancedWindow("Safn og verkfæri", 500, out content);
         content.Children.Add(ToolButton("Endurtekning A–B og svefntími", ShowPlaybackTools));
-        content.Children.Add(ToolButton("Miðlasafn og bókamerki", ShowLibrary));
+        // The library window is modal, so its task has ended when BrowseLibrary returns; GetResult
+        // hands any failure, such as an unreadable library.json, to Safe.
+        content.Children.Add(ToolButton("Miðlasafn og bókamerki", () => BrowseLibrary().GetAwaiter().GetResult()));
         content.Children.Add(ToolButton("Hljóðrásir, skjátextar og samstilling", ShowTracks));
         content.Children.Add(ToolButton("Umbreyta núverandi skrá", delegate { StartExport(false); }));
         content.Children.Add(ToolButton("Vista núverandi streymi", delegate { StartExport(true); }));
@@ -158,104 +160,6 @@ internal partial class App
             if (VLC.libvlc_video_set_spu_delay(vlc.Player, (long)(captionsMs * 1000)) != 0) { VLC.libvlc_audio_set_delay(vlc.Player, oldAudio); throw new Exception("Miðillinn studdi ekki skjátextasamstillinguna."); }
         }));
         dialog.Show();
-    }
-    private void ShowLibrary()
-    {
-        if (mediaLibraryWindow != null) { mediaLibraryWindow.Activate(); return; }
-        StackPanel content; Window dialog = AdvancedWindow("Miðlasafn og bókamerki", 620, out content); mediaLibraryWindow = dialog;
-        dialog.Closed += delegate { mediaLibraryWindow = null; };
-        bool busy = false; List<MediaLibraryEntry> entries = MediaLibrary.Read(LibraryPath);
-        TextBox search = new TextBox { Margin = new Thickness(0,5,0,10), ToolTip = "Leita eftir heiti, flytjanda eða plötu" };
-        ListBox list = new ListBox { Height = 290 };
-        Action refresh = delegate {
-            string query = (search.Text ?? "").Trim();
-            List<MediaLibraryEntry> visible = new List<MediaLibraryEntry>();
-            foreach (MediaLibraryEntry entry in entries)
-            { if (query.Length == 0 || MediaLibrary.Matches(entry, query)) visible.Add(entry); }
-            list.ItemsSource = visible;
-        };
-        search.TextChanged += delegate { refresh(); };
-        content.Children.Add(search); content.Children.Add(list);
-        content.Children.Add(ToolButton("Bæta lagalistanum í safn", delegate {
-            // addedOffset records where new entries will start in "entries", so they can be
-            // selected once the background read finishes.
-            if (busy) return; busy = true; int addedOffset = entries.Count; List<MediaFile> files = new List<MediaFile>();
-            // For each playlist position, this scans forward (wrapping) to the next AUDIO track
-            // and adds it. The 1024 cap bounds the scan, so a playlist with no audio ends without
-            // looping forever.
-            for (int i = 0; i < tracks.Count; i++) for (int offset = 0; offset < 1024; offset++)
-            { int trackIndex = (i + offset) % tracks.Count; if (!string.Equals(tracks[trackIndex].Kind, "AUDIO", StringComparison.OrdinalIgnoreCase)) continue; files.Add(new MediaFile { Path = tracks[trackIndex].Source, Title = tracks[trackIndex].Title, Artist = tracks[trackIndex].Artist, Album = tracks[trackIndex].Album }); break; }
-            if (files.Count == 0) { busy = false; Text("Status", "Lagalistinn inniheldur engin hljóðlög."); return; }
-            Text("Status", "Les útgáfu, lengd og merkingar safnsins");
-            // The library file is read and written off the UI thread. The continuation runs on the
-            // UI context, so it can change "entries", the list and the busy flag.
-            Task.Factory.StartNew(() => MediaLibrary.AddRange(LibraryPath, files)).ContinueWith(task => { busy = false;
-                if (task.IsFaulted) { Text("Status", "Ekki tókst að lesa safnið: " + task.Exception.GetBaseException().Message); return; }
-                entries.AddRange(task.Result); refresh(); SelectLibraryEntries(list, addedOffset, task.Result.Count);
-                Text("Status", "Bætt við Miðlasafnið: " + task.Result.Count + " lög."); }, TaskScheduler.FromCurrentSynchronizationContext());
-        }));
-        content.Children.Add(ToolButton("Vista bókamerki í núverandi spilun", delegate {
-            if (busy) return; if (current < 0 || vlc.Length <= 60000) throw new Exception("Veldu a.m.k. eina mínútu af spilun.");
-            TextBox label = new TextBox { Text = tracks[current].Title + " — " + Clock(vlc.Time), Margin = new Thickness(0,10,0,10) };
-            Button save = new Button { Content = "Vista" }; Window marker = new Window { Owner = dialog, Title = "Bókamerki", Width = 420, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = B("#10222D"), Foreground = B("#E7F2F4"), Resources = window.Resources };
-            StackPanel box = new StackPanel { Margin = new Thickness(16) }; box.Children.Add(new TextBlock { Text = "Heiti bókamerkis" }); box.Children.Add(label); box.Children.Add(save); marker.Content = box;
-            save.Click += delegate { if (busy) return; busy = true; save.IsEnabled = false;
-                // The entry is built before the save so a missing entry for this source can be
-                // added locally, matched by the same key the library uses.
-                MediaLibraryEntry planned = new MediaLibraryEntry { Key = MediaLibrary.Key(null, tracks[current].Source), Title = tracks[current].Title, Artist = tracks[current].Artist, Album = tracks[current].Album };
-                Task.Factory.StartNew(() => MediaLibrary.AddBookmark(LibraryPath, tracks[current].Source, vlc.Time, label.Text)).ContinueWith(task => { busy = false; save.IsEnabled = true;
-                    if (task.IsFaulted) { Text("Status", "Bókamerkið er ekki vistað: " + task.Exception.GetBaseException().Message); return; }
-                    Text("Status", "Bókamerki vistað við " + Clock(((MediaLibraryBookmark)task.Result).Time)); marker.Close();
-                    MediaLibraryEntry savedEntry = null;
-                    // A bookmark for a file already in the library is attached to that entry
-                    // rather than creating a duplicate.
-                    foreach (MediaLibraryEntry candidate in entries) if (candidate.Key == planned.Key) { savedEntry = candidate; break; }
-                    if (savedEntry == null) { entries.Add(planned); savedEntry = planned; }
-                    savedEntry.Bookmarks.Add((MediaLibraryBookmark)task.Result);
-                    // The list is refreshed only while the library window is still open, since the
-                    // bookmark dialog can outlive it.
-                    if (mediaLibraryWindow != null && mediaLibraryWindow.IsVisible) { refresh(); SelectLibraryEntries(list, entries.IndexOf(savedEntry), 1); } }, TaskScheduler.FromCurrentSynchronizationContext()); };
-            marker.Show();
-        }));
-        Action play = delegate {
-            if (busy) return;
-            // With nothing selected, play starts from the first entry. The index points into
-            // "entries", not the filtered list, so it matches only while no search is active.
-            int i = list.SelectedIndex < 0 ? 0 : list.SelectedIndex; if (entries.Count == 0) return; busy = true;
-            Text("Status", "Athuga hvort safnskráin sé á sínum stað");
-            // Artwork is looked up on the UI thread before validation starts, using the entry at
-            // the same index.
-            KeyValuePair<Uri, string> artwork = MediaLibrary.PlaybackArtwork(entries[i].Path);
-            Task.Factory.StartNew(() => MediaLibrary.ValidatePlayback(LibraryPath, entries, i)).ContinueWith(task => { busy = false;
-                if (task.IsFaulted) { Text("Status", "Ekki tókst að lesa Miðlasafnið: " + task.Exception.GetBaseException().Message); return; }
-                // A null result means the file moved or changed and the library dropped it, so the
-                // list is redrawn from "entries".
-                if (task.Result == null) { Text("Status", "Lagið er ekki á sama stað eða innihaldið hefur breyst; það er fjarlægt úr safninu."); refresh(); return; }
-                PlayCurrentList(); foreach (Track candidate in task.Result.Tracks) ApplyTrackArtwork(candidate, artwork.Key, artwork.Value);
-                LibraryResume resume = task.Result.Resume; ApplyTrackGains(task.Result.ReplayGainUsed, task.Result.Gains);
-                ApplyLibraryOrder(task.Result.Order, task.Result.PromoJingle);
-                // When resuming, the play timer is stopped and the bar reset before the seek
-                // below, so the bar does not show the start position first.
-                if (resume != null && playTimer != null) { playTimer.Stop(); playBar.Value = 0; } dialog.Close();
-                if (resume != null) { vlc.Seek(resume.Time); Text("Status", "Spilun hafin: Halda áfram"); } }, TaskScheduler.FromCurrentSynchronizationContext());
-        };
-        Button playButton = ToolButton("Spila / halda áfram", play);
-        content.Children.Add(playButton);
-        list.MouseDoubleClick += delegate { play(); };
-        content.Children.Add(ToolButton("Fjarlægja úr safni", delegate { if (list.SelectedIndex < 0 || busy) return; int selectedIndex = list.SelectedIndex;
-            busy = true; Text("Status", "Uppfæri Miðlasafnið");
-            // The removal index comes from the list, so it matches "entries" only while the list
-            // is unfiltered.
-            Task.Factory.StartNew(() => MediaLibrary.RemoveIndex(LibraryPath, selectedIndex)).ContinueWith(task => { busy = false;
-                if (task.IsFaulted) { Text("Status", "Ekki tókst að uppfæra safnið: " + task.Exception.GetBaseException().Message); return; }
-                // False means the entry was already gone from the file, so the local list is left
-                // as it is.
-                if (!task.Result) { Text("Status", "Lagið er þegar fjarlægt: tengd gögn eru óbreytt."); return; }
-                entries.RemoveAt(selectedIndex); refresh();
-                if (list.Items.Count > 0) list.SelectedIndex = Math.Min(selectedIndex, list.Items.Count - 1);
-                Text("Status", "Fjarlægt úr Miðlasafninu; lögin og tengd gögn eru óbreytt."); }, TaskScheduler.FromCurrentSynchronizationContext());
-        }));
-        refresh(); dialog.Show();
     }
     private void ShowPlaybackTools()
     {

@@ -65,16 +65,6 @@ internal partial class App {
         }
         finally { updateBusy = false; }
     }
-    private async void WriteStationPictureAsync(string primary, string artwork, string site, string source, string key, int generation, int revision)
-    {
-        try {
-            System.Windows.Media.Imaging.BitmapSource cover = await Task.Run(()=>StreamArtwork.LoadStation(primary, artwork, site, source));
-            // The artwork is applied only if the media generation, artwork revision and requested
-            // key all still match. Otherwise a slow download could overwrite artwork for a newer
-            // station.
-            if (!closing && generation == mediaGeneration && revision == artworkRevision && key == artRequested && cover != null) ApplyStationArtwork(cover);
-        } catch (Exception) { }
-    }
     private async void WriteStreamNoticeAsync(string source) {
         int generation = mediaGeneration;
         Uri uri;

@@ -75,3 +75,20 @@ class Session {
     /// </summary>
     [DataMember] public int Current = -1;
 }
+
+/// <summary>
+/// settings.json beside the session. The player opens empty unless the user chose to resume.
+/// </summary>
+[DataContract]
+class StartupSettings {
+    [DataMember] public bool ResumeLastPlayback;
+}
+
+/// <summary>
+/// An audio or subtitle track offered by the engine; the track combo boxes show its name.
+/// </summary>
+class MediaTrackChoice {
+    public int Id;
+    public string Name;
+    public override string ToString() { return Name; }
+}

@@ -108,6 +108,16 @@ using System.Windows.Threading;
  bool loopSection;
  long loopStart = -1, loopEnd = -1;
  DateTime sleepAt = DateTime.MinValue;
+ // Home is the folder of the running exe: Player.xaml, assets/ and vlc/ sit beside both exes.
+ static App()
+ {
+ Home = AppDomain.CurrentDomain.BaseDirectory;
+ Video = MediaCatalog.Video; Audio = MediaCatalog.Audio;
+ // The still image formats WPF decodes itself; Play shows them without the engine.
+ Images = new HashSet<string> { ".jpg", ".jpeg", ".png", ".bmp", ".gif", ".tif", ".tiff", ".ico" };
+ // Layout editor labels, in the order of LoadPanelLayout's layoutPanels.
+ PanelNames = new[] { "Hliðarstika", "Svið", "Í spilun", "Lagalisti", "Tónjafnari", "Stjórnstika" };
+ }
  App(bool test, bool skipResume = false)
  {
  testing = test;
@@ -190,7 +200,7 @@ using System.Windows.Threading;
  Click("NavPlayer", () => Get<Grid>("Hero").Visibility = Visibility.Visible);
  Click("NavList", () => queue.Focus());
  Click("NavEQ", () => { eqVisible = !eqVisible; Get<ColumnDefinition>("EQWidth").Width = new GridLength(eqVisible ? 270 : 0); Get<Border>("EQCard").Visibility = eqVisible ? Visibility.Visible : Visibility.Collapsed; });
- Click("ResetEQ", () => { foreach (var band in bands) band.Value = 0; }); Click("Support", ShowFormats); Click("Snapshot", async () => { try { string output = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "Alroza-Spilarinn-Snapshot-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".png"); await vlc.Snapshot(output); Text("Status", "Skjámynd var vistuð á skjáborðinu: " + Path.GetFileName(output)); } catch (Exception ex) { MessageBox.Show(window, ex.Message, "Alroza Spilarinn"); } }); Click("Advanced", ShowAdvanced); Click("MediaInfo", ShowMediaInfo); Click("Settings", ShowSettings);
+ Click("ResetEQ", () => { foreach (var band in bands) band.Value = 0; }); Click("Support", ShowFormats); Click("Snapshot", Snapshot); Click("Advanced", ShowAdvanced); Click("MediaInfo", ShowMediaInfo); Click("Settings", ShowSettings);
  BuildEQ();
  window.AllowDrop = true; window.DragOver += (s, e) => { e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None; e.Handled = true; };
  window.Drop += (s, e) => { if (e.Data.GetDataPresent(DataFormats.FileDrop)) Safe(() => Add((string[])e.Data.GetData(DataFormats.FileDrop))); };

@@ -105,6 +105,10 @@ internal class VLC : IDisposable {
 		return pointer;
 	}
 
+	// libVLC 3's player states as libvlc_media_player_get_state returns them.
+	public const int libvlc_state_buffering = (int)LibVLCState.Buffering, libvlc_state_playing = (int)LibVLCState.Playing, libvlc_state_paused = (int)LibVLCState.Paused,
+		libvlc_state_stopped = (int)LibVLCState.Stopped, libvlc_state_ended = (int)LibVLCState.Ended, libvlc_state_error = (int)LibVLCState.Error;
+
 	public IntPtr Player;
 	IntPtr instance, eq;
 	long clipStart;
@@ -350,3 +354,6 @@ internal class VLC : IDisposable {
 		return result.ToArray();
 	}
 }
+
+// libvlc_state_t of libVLC 3, in its numbering (the Tick state table follows the same order).
+internal enum LibVLCState { Nothing, Opening, Buffering, Playing, Paused, Stopped, Ended, Error }

@@ -14,16 +14,10 @@ using System.Windows.Media.Imaging;
 using System.IO.Compression;
 using Microsoft.Win32;
 
-[DataContract(Name="AlrozaSkin", Namespace="")]
-public class SkinDefinition {
-    [DataMember(IsRequired=false)] public int format=1;
-    [DataMember(IsRequired=false)] public string name="Snjókornamyndun", author="Dæmi Höfundur", description="Lágstemmt ljóst skag-innblásið útlit.";
-    [DataMember(IsRequired=false)] public string background="#121417", panel="#24262A", panelAlt="#2C2E33", text="#A6F83E", currentText="#FFFFFF", muted="#AEB6BF", accent="#9AE52F", secondary="#E8BC66", selection="#303526", button="#33363C", border="#71757C", accentText="#11130B", font="Arial";
-    [DataMember(IsRequired=false)] public double radius=2, fontScale=1, artworkOpacity=.22;
-    [DataMember(IsRequired=false)] public bool compact=false, useArtwork=false, osdOwnWindow=false, classic=false, titleCentered=false;
+public partial class SkinDefinition {
+    [DataMember(IsRequired=false)] public string description="Lágstemmt ljóst skag-innblásið útlit.";
+    [DataMember(IsRequired=false)] public bool osdOwnWindow=false, titleCentered=false;
     [DataMember(IsRequired=false)] public string tabPlacement="top";
-    [DataMember(IsRequired=false)] public string origin="Alroza Skin Creator";
-    [DataMember(IsRequired=false)] public double[][] layout={new double[]{0,0,.25,1},new double[]{.25,.35,.75,.65},new double[]{.25,0,.5,.35},new double[]{.75,.35,.25,.3},new double[]{.75,0,.25,.35},new double[]{.75,.65,.25,.35}};
     [DataMember(IsRequired=false)] public double[] sidebar={0,0,.25,1}, nowPlaying={.25,.35,.75,.65}, topPanel={.25,0,.5,.35}, controls={.75,.35,.25,.3}, right={.75,0,.25,.35}, percentile={.75,.65,.25,.35};
     /// <summary>
     /// Asset keys compare without regard to case. Assigning null yields an empty dictionary, so the
@@ -123,7 +117,11 @@ public static class SkinFiles {
         new SkinDefinition{name="Fjólublá norðurljós",background="#151022",panel="#2C213B",panelAlt="#211A35",text="#F0E8FF",muted="#B5A8CF",accent="#CAABFF",secondary="#85E8C6",selection="#4D3768",button="#3E2D51",border="#69547E",radius=22,artworkOpacity=.40},
         new SkinDefinition{name="Íshaf",background="#07171E",panel="#10303E",panelAlt="#102435",text="#DFF9FF",muted="#8DB9C8",accent="#82E5F3",secondary="#83ECC3",selection="#1D4D5C",button="#194556",radius=12,artworkOpacity=.25}};}
 }
-public class TagField {public string Key,Label;public bool General;public TagField(string key,string label,bool general){Key=key;Label=label;General=general;}}
+/// <summary>
+/// Entry point of "Alroza Skin Creator.exe": the player's own code, started in creator mode.
+/// </summary>
+static class SkinCreatorCommand {[STAThread] static int Main(){return App.RunSkinCreator();}}
+public class TagField {public string Key,Label;public bool General;public TagField(string key,string label,bool general=false){Key=key;Label=label;General=general;}}
 public class TagDocument {public string Path,Technical,Error;public bool CanEdit;public long FileLength,ModifiedTicks;public TimeSpan Duration;public byte[] Cover;public Dictionary<string,string> Values=new Dictionary<string,string>(); public string CoverOrigin="";}
 /// <summary>
 /// Dispose deletes only the temporary file. Backup and the other paths are left untouched.

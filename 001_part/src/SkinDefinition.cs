@@ -4,7 +4,7 @@ using System.IO.Compression;
 using System.Runtime.Serialization;
 
 [DataContract]
-public class SkinDefinition
+public partial class SkinDefinition
 {
     [DataMember] public int format = 1;
     [DataMember] public string name = "Norðurljós";
@@ -33,7 +33,6 @@ public class SkinDefinition
     [DataMember] public bool compact;
     [DataMember] public bool classic;
     [DataMember] public string origin = "Alroza Spilarinn";
-    public Dictionary<string, byte[]> Assets = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
 
     public SkinDefinition Copy()
     {
