@@ -12,7 +12,8 @@ static class AlrozaAudioPolicy {
         int process = Process.GetCurrentProcess().Id;
         try {
             using (var devices = new MMDeviceEnumerator())
-                foreach (var device in devices.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active)) {
+                // Each device is released, with its session manager, since this runs every two seconds.
+                foreach (var device in devices.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active)) using (device) {
                     var sessions = device.AudioSessionManager.Sessions;
                     for (int i = 0; i < sessions.Count; i++) {
                         var session = sessions[i];
