@@ -38,6 +38,20 @@ public class PlaylistTests : IDisposable {
         Assert.Equal(new long[] { 200400, -1 }, items.Select(item => item.EndMs));
     }
 
+    // Export writes each queue source on its own line; importing that list gives them back, cue
+    // tracks whole even where their Base64 holds characters that Uri refuses.
+    [Fact]
+    public void AnExportedListImportsTheSameSources() {
+        var cues = new[] { "Fyrsta", "Annað lag" }.Select((name, i) => new CueItem { Source = "/Tónlist/album.flac", Name = name, StartMs = i * 200400 }.Encode()).ToArray();
+        Assert.All(cues, cue => Assert.True(cue.IndexOfAny(new[] { '+', '=' }) > 0, cue));
+        var sources = cues.Concat(new[] { "http://radio.example/live", Path.Combine(folder, "song.mp3") }).ToArray();
+        var list = Path.Combine(folder, "export.m3u8");
+        File.WriteAllLines(list, new[] { "#EXTM3U" }.Concat(sources), System.Text.Encoding.UTF8);
+        var imported = MediaSources.ExpandLocal(list);
+        Assert.Equal(sources, imported);
+        Assert.Equal(new[] { "Fyrsta", "Annað lag" }, imported.Take(2).Select(entry => { CueItem item; Assert.True(CueItem.TryDecode(entry, out item)); return item.Name; }));
+    }
+
     [Fact]
     public void AnHlsListAndAPlainFileStayOneItem() {
         var hls = Write("adaptive.m3u8", "#EXTM3U\n#EXT-X-STREAM-INF:BANDWIDTH=128000\nlow/index.m3u8\n");

@@ -99,7 +99,8 @@ public static class MediaSources {
             return target.AbsoluteUri;
         }
         Uri address;
-        if (entry.Contains("://") && Uri.TryCreate(entry, UriKind.Absolute, out address)) return address.IsFile ? address.LocalPath : entry;
+        // An address stays as it stands: cue entries (skagacue://…) hold Base64 that Uri may refuse.
+        if (entry.Contains("://")) return Uri.TryCreate(entry, UriKind.Absolute, out address) && address.IsFile ? address.LocalPath : entry;
         // XSPF locations are URIs, so a relative one is escaped; the other formats hold plain paths.
         if (uri) entry = Uri.UnescapeDataString(entry);
         return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(origin), entry));
