@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Microsoft.Win32;
 using Xunit;
 
 /// <summary>
@@ -16,10 +17,14 @@ public class SetupTests : IDisposable {
     public SetupTests() { Directory.CreateDirectory(folder); }
     public void Dispose() { Directory.Delete(folder, true); }
 
-    static int Run(params string[] args) {
-        var start = new ProcessStartInfo("mono", string.Join(" ", new[] { Installer }.Concat(args).Select(arg => "\"" + arg + "\""))) { UseShellExecute = false };
+    const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\AlrozaSpilarinn";
+
+    static int Run(params string[] args) { return Start(Installer, args); }
+
+    static int Start(string exe, params string[] args) {
+        var start = new ProcessStartInfo("mono", string.Join(" ", new[] { exe }.Concat(args).Select(arg => "\"" + arg + "\""))) { UseShellExecute = false };
         using (var process = Process.Start(start)) {
-            Assert.True(process.WaitForExit(120_000), "Setup did not end");
+            Assert.True(process.WaitForExit(120_000), exe + " did not end");
             return process.ExitCode;
         }
     }
@@ -81,5 +86,31 @@ public class SetupTests : IDisposable {
         Assert.Equal(1, Run("--wait-pid", "abc"));
         Assert.Equal(1, Run("--wait-pid", "0", "--extract-test", Path.Combine(folder, "install")));
         Assert.False(Directory.Exists(Path.Combine(folder, "install")));
+    }
+
+    // Uninstall.exe, run from the installed folder: the listed files and the uninstall key go, the
+    // user's own file stays.
+    [Fact]
+    public void UninstallRemovesTheListedFilesAndTheKeyAndKeepsTheUsers() {
+        var install = Path.Combine(folder, "install");
+        Assert.Equal(0, Run("--extract-test", install));
+        var listed = Listed(install);
+        Assert.Contains("Uninstall.exe", listed);
+        File.WriteAllText(Path.Combine(install, "lagalisti.m3u8"), "#EXTM3U");
+        using (var key = Registry.LocalMachine.CreateSubKey(UninstallKey)) key.SetValue("DisplayName", "Alroza Spilarinn · Akranes");
+        Assert.Equal(0, Start(Path.Combine(install, "Uninstall.exe"), "--silent"));
+        Assert.All(listed, file => Assert.False(File.Exists(Path.Combine(install, file)), file));
+        Assert.Equal(new[] { "lagalisti.m3u8" }, Directory.GetFileSystemEntries(install).Select(Path.GetFileName));
+        using (var key = Registry.LocalMachine.OpenSubKey(UninstallKey)) Assert.Null(key);
+    }
+
+    [Fact]
+    public void UninstallWithoutTheManifestDeletesNothing() {
+        var install = Path.Combine(folder, "install");
+        Assert.Equal(0, Run("--extract-test", install));
+        File.Delete(Path.Combine(install, "installed-files.txt"));
+        var before = Directory.GetFileSystemEntries(install, "*", SearchOption.AllDirectories);
+        Assert.Equal(1, Start(Path.Combine(install, "Uninstall.exe"), "--silent"));
+        Assert.Equal(before, Directory.GetFileSystemEntries(install, "*", SearchOption.AllDirectories));
     }
 }
