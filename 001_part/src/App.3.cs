@@ -144,12 +144,13 @@ partial class App {
   ApplyMediaArtwork(image,"Mynd / merki stöðvar");
  }
  async void StartStreamHeaders(string source){
+  int generation=mediaGeneration;
   try{
    System.Net.HttpWebRequest request=System.Net.WebRequest.Create(new Uri(source)) as System.Net.HttpWebRequest;
    if(request!=null){request.UserAgent="Alroza Spilarinn";request.Headers.Add("Icy-MetaData","1");request.Timeout=8000;request.ReadWriteTimeout=8000;request.AllowAutoRedirect=true;
     // Only icy-* headers are kept. They are merged into streamHeaders, which ResetStreamInfo
-    // clears per media.
-    using(System.Net.HttpWebResponse response=await request.GetResponseAsync() as System.Net.HttpWebResponse)if(response!=null)foreach(string key in response.Headers.AllKeys)if(key.StartsWith("icy-",StringComparison.OrdinalIgnoreCase))streamHeaders[key]=response.Headers[key];
+    // clears per media; headers that arrive after the media changed are dropped.
+    using(System.Net.HttpWebResponse response=await request.GetResponseAsync() as System.Net.HttpWebResponse)if(response!=null&&generation==mediaGeneration)foreach(string key in response.Headers.AllKeys)if(key.StartsWith("icy-",StringComparison.OrdinalIgnoreCase))streamHeaders[key]=response.Headers[key];
    }
   }catch(Exception){}
  }

@@ -128,8 +128,9 @@ partial class App {
             swatch.Cursor=Cursors.Hand;swatch.ToolTip="Velja lit";swatch.MouseLeftButtonDown+=(s,e)=>ShowSkinPalette(swatch,value=>{box.Text=value;});
             // Only a color that parses is written into draft; an invalid entry keeps the last
             // valid value in draft and shows the format hint, so the box and draft can differ
-            // until corrected.
-            box.TextChanged+=(s,e)=>{if(loading)return;try{var next=SkinFiles.Color(box.Text);swatch.Background=new SolidColorBrush(next);typeof(SkinDefinition).GetField(key).SetValue(draft,box.Text);previewDraft();}catch{message.Text="Litur þarf að vera #RRGGBB eða #AARRGGBB.";}};
+            // until corrected. The swatch is updated before the loading check so that it follows
+            // the box when refresh loads another skin.
+            box.TextChanged+=(s,e)=>{try{var next=SkinFiles.Color(box.Text);swatch.Background=new SolidColorBrush(next);if(loading)return;typeof(SkinDefinition).GetField(key).SetValue(draft,box.Text);previewDraft();}catch{message.Text="Litur þarf að vera #RRGGBB eða #AARRGGBB.";}};
         }
         var font=new ComboBox {Margin=new Thickness(0,0,0,10)};foreach(var item in new[]{"Segoe UI","Arial","Consolas","Tahoma","Verdana","Georgia"})font.Items.Add(item);font.SelectedItem=draft.font;
         form.Children.Add(new TextBlock{Text="Letur",Margin=new Thickness(0,16,0,6)});form.Children.Add(font);
