@@ -64,8 +64,9 @@ internal class Setup : Form
         icon.Left = 25; icon.Top = 22; icon.Width = 116; icon.Height = 116; icon.SizeMode = PictureBoxSizeMode.Zoom;
         Stream logoStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("brand.png");
         // GetManifestResourceStream returns null when "brand.png" is not embedded, so the
-        // constructor depends on that resource being present.
-        try { icon.Image = new Bitmap(logoStream); }
+        // constructor depends on that resource being present. The image is copied because a
+        // Bitmap keeps reading its source stream, which is disposed below.
+        try { using (Bitmap loaded = new Bitmap(logoStream)) icon.Image = new Bitmap(loaded); }
         finally { if (logoStream != null) logoStream.Dispose(); }
         Controls.Add(icon);
         Controls.Add(new Label { Left = 163, Top = 35, Width = 440, Height = 45, Text = "ALROZA SPILARINN", Font = new Font("Segoe UI", 20, FontStyle.Bold) });
