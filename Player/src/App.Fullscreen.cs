@@ -103,10 +103,10 @@ partial class App {
  /// <summary>
  /// The bar hides after 3 seconds without activity unless a drag is in progress. The progress value
  /// is clamped to the 0–1000 range. When the length is 0 or less, the slider shows 0 and the
- /// duration label shows the live-stream text. State 3 shows the pause glyph, and any other state
- /// shows the play glyph.
+ /// duration label shows the live-stream text. The playing state shows the pause glyph, and any
+ /// other state shows the play glyph.
  /// </summary>
- void UpdateFullscreenControls(){if(closing||!videoFullscreen){HideFullscreenControls();return;}if(fullscreenControls==null)return;if(!fullscreenDragging&&DateTime.UtcNow-fullscreenActivity>=TimeSpan.FromSeconds(3)){HideFullscreenControls();return;}long length=vlc.Length,now=vlc.Time;fullscreenUpdating=true;try{fullscreenTitle.Text=current>=0&&current<tracks.Count?tracks[current].Name:"Alroza Spilarinn";fullscreenDuration.Text=length>0?Clock(length):"Beint streymi";fullscreenProgress.IsEnabled=FullscreenCanSeek;if(!fullscreenDragging){fullscreenProgress.Value=length>0?Math.Max(0,Math.Min(1000,now*1000.0/length)):0;fullscreenElapsed.Text=Clock(now);}fullscreenPlay.Content=VLC.libvlc_media_player_get_state(vlc.Player)==3?"Ⅱ":"▶";}finally{fullscreenUpdating=false;}}
+ void UpdateFullscreenControls(){if(closing||!videoFullscreen){HideFullscreenControls();return;}if(fullscreenControls==null)return;if(!fullscreenDragging&&DateTime.UtcNow-fullscreenActivity>=TimeSpan.FromSeconds(3)){HideFullscreenControls();return;}long length=vlc.Length,now=vlc.Time;fullscreenUpdating=true;try{fullscreenTitle.Text=current>=0&&current<tracks.Count?tracks[current].Name:"Alroza Spilarinn";fullscreenDuration.Text=length>0?Clock(length):"Beint streymi";fullscreenProgress.IsEnabled=FullscreenCanSeek;if(!fullscreenDragging){fullscreenProgress.Value=length>0?Math.Max(0,Math.Min(1000,now*1000.0/length)):0;fullscreenElapsed.Text=Clock(now);}fullscreenPlay.Content=VLC.libvlc_media_player_get_state(vlc.Player)==VLC.libvlc_state_playing?"Ⅱ":"▶";}finally{fullscreenUpdating=false;}}
  /// <summary>
  /// The media generation is captured when a drag starts. If the media changes during the drag, the
  /// release does not seek, so the old position is never applied to new media.

@@ -32,9 +32,9 @@ partial class App {
    // running while the playback clock is polled. It gives up after 8 s if the clock has not passed
    // 100 ms.
    VLC.libvlc_audio_set_volume(vlc.Player,0);Add(new[]{wav,wav});Play(0);VLC.libvlc_audio_set_volume(vlc.Player,0);var timer=Stopwatch.StartNew();while(timer.Elapsed.TotalSeconds<8 && vlc.Time<100){Thread.Sleep(50);var pump=new DispatcherFrame();window.Dispatcher.BeginInvoke(DispatcherPriority.Background,new Action(delegate{pump.Continue=false;}));Dispatcher.PushFrame(pump);}if(vlc.Time<100)throw new Exception("Bundled playback clock did not advance");Tick();if(VLC.libvlc_media_player_has_vout(vlc.Player)!=0)throw new Exception("Audio unexpectedly started Visual FX");if(seek.Value<=0 || heroSeek.Value<=0 || tracks[0].Progress<=0)throw new Exception("Progress did not synchronize");if(Get<TextBlock>("Count").Text!="2 á lista")throw new Exception("Playlist count mismatch");
-   // libvlc_media_player_pause toggles the player, so the first call must leave it in state 4
-   // (paused) and the second call resumes it before the seek.
-   SetFullscreen(true);window.Show();window.UpdateLayout();VerifyFullscreenBounds();if(!fullScreen || Get<Grid>("TitleBar").Visibility!=Visibility.Visible)throw new Exception("Fullscreen failed");SetFullscreen(false);if(vlc.Length!=3000)throw new Exception("Wrong media duration");vlc.Equalizer(0,3);VLC.libvlc_media_player_pause(vlc.Player);Thread.Sleep(150);if(VLC.libvlc_media_player_get_state(vlc.Player)!=4)throw new Exception("Pause failed");VLC.libvlc_media_player_pause(vlc.Player);vlc.Seek(1200);
+   // libvlc_media_player_pause toggles the player, so the first call must leave it paused and
+   // the second call resumes it before the seek.
+   SetFullscreen(true);window.Show();window.UpdateLayout();VerifyFullscreenBounds();if(!fullScreen || Get<Grid>("TitleBar").Visibility!=Visibility.Visible)throw new Exception("Fullscreen failed");SetFullscreen(false);if(vlc.Length!=3000)throw new Exception("Wrong media duration");vlc.Equalizer(0,3);VLC.libvlc_media_player_pause(vlc.Player);Thread.Sleep(150);if(VLC.libvlc_media_player_get_state(vlc.Player)!=VLC.libvlc_state_paused)throw new Exception("Pause failed");VLC.libvlc_media_player_pause(vlc.Player);vlc.Seek(1200);
    // The MP4 check runs only when a test-movie.mp4 sits next to the report. When the file is
    // absent, this step is skipped without failing.
    string movie=System.IO.Path.Combine(System.IO.Path.GetDirectoryName(report),"test-movie.mp4");if(System.IO.File.Exists(movie)){vlc.Load(movie);timer.Restart();while(timer.Elapsed.TotalSeconds<6 && VLC.libvlc_video_get_track_count(vlc.Player)<1){Thread.Sleep(50);var pump=new DispatcherFrame();window.Dispatcher.BeginInvoke(DispatcherPriority.Background,new Action(delegate{pump.Continue=false;}));Dispatcher.PushFrame(pump);}if(VLC.libvlc_video_get_track_count(vlc.Player)<1)throw new Exception("MP4 video track failed");}
@@ -93,8 +93,8 @@ partial class App {
   // Local tags are requested once per media generation. After that, only the player's metadata is
   // applied.
   if(tracks[current].Kind!="STREYMI"){if(!localInfoRequested){localInfoRequested=true;WriteLocalMetadataAsync(tracks[current].Source,mediaGeneration);}ApplyLocalInfo(vlc.Metadata());return;}
-  // Stream metadata is read only while the player is playing (3) or paused (4).
-  int state=VLC.libvlc_media_player_get_state(vlc.Player);if(state!=3&&state!=4)return;
+  // Stream metadata is read only while the player is playing or paused.
+  int state=VLC.libvlc_media_player_get_state(vlc.Player);if(state!=VLC.libvlc_state_playing&&state!=VLC.libvlc_state_paused)return;
   try{WriteAlrozaStatusAsync(tracks[current].Source);ApplyStreamInfo(vlc.Metadata());}catch(Exception){}
  }
  void ApplyStreamInfo(StreamSnapshot snapshot) {

@@ -324,9 +324,9 @@ internal class VLC : IDisposable {
 		current = libvlc_media_player_get_title(Player);
 		if(items > 1 && current + step >= 0 && current + step < items) {
 			libvlc_media_player_set_title(Player, current + step);
-			// State 6 is libVLC's ended state. Play is called so the newly chosen title actually
-			// plays after the media has finished.
-			if(libvlc_media_player_get_state(Player) == 6) libvlc_media_player_play(Player);
+			// Play is called in the ended state so the newly chosen title actually plays after the
+			// media has finished.
+			if(libvlc_media_player_get_state(Player) == libvlc_state_ended) libvlc_media_player_play(Player);
 			return true;}
 		return false;}
 
