@@ -18,9 +18,6 @@ using System.Diagnostics.CodeAnalysis;
 
 partial class App
 {
-    [StructLayout(LayoutKind.Sequential)]
-    private struct HudRect { public int Left; public int Top; public int Right; public int Bottom; }
-
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct NativeRect { public int Left; public int Top; public int Right; public int Bottom; }
 

@@ -49,7 +49,6 @@ using System.Windows.Threading;
  [DllImport("user32.dll")] static extern IntPtr MonitorFromWindow(IntPtr hwnd, uint flags);
  [DllImport("user32.dll")] static extern bool GetMonitorInfo(IntPtr monitor, ref MonitorData info);
  [DllImport("user32.dll")] static extern bool GetWindowRect(IntPtr hwnd, out NativeRect rect);
- [DllImport("user32.dll", EntryPoint = "GetWindowRect")] static extern bool GetWindowRect(IntPtr window, out HudRect rect);
  [DllImport("user32.dll", EntryPoint = "GetDpiForWindow")] static extern uint GetDpiForWindow(IntPtr window);
  [DllImport("user32.dll", EntryPoint = "SetWindowPos")] static extern bool SetWindowPos(IntPtr window, IntPtr after, int x, int y, int width, int height, uint flags);
  Dictionary<string, string> streamHeaders = new Dictionary<string, string>();
