@@ -65,7 +65,7 @@ internal partial class App {
         }
         finally { updateBusy = false; }
     }
-    private async void WriteStreamNoticeAsync(string source) {
+    private async void FetchStreamHeadersAsync(string source) {
         int generation = mediaGeneration;
         Uri uri;
         if (!Uri.TryCreate(source, UriKind.Absolute, out uri) || uri.Scheme != "http" && uri.Scheme != "https") return;
@@ -80,7 +80,7 @@ internal partial class App {
                 request.Headers["Icy-MetaData"] = "0";
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse()) {
                     string[] names = new string[] { "icy-name","icy-description","icy-genre","icy-br","icy-url","icy-logo","icy-logo-url","x-audiocast-logo","ice-audio-info","Content-Type" };
-                    for (int index = 0; index < names.Length; index++) { string name = names[index]; string values_ = response.Headers[name]; if (!String.IsNullOrWhiteSpace(values_)) values[name.ToLowerInvariant()] = values_.Trim(); }
+                    for (int index = 0; index < names.Length; index++) { string name = names[index]; string headerValue = response.Headers[name]; if (!String.IsNullOrWhiteSpace(headerValue)) values[name.ToLowerInvariant()] = headerValue.Trim(); }
                     string[] iconNames = new string[] { "icy-logo", "icy-logo-url", "x-audiocast-logo" };
                     foreach (string name in iconNames) {
                         string value;
@@ -97,7 +97,7 @@ internal partial class App {
             if (!closing && generation == mediaGeneration) { streamHeaders = headers; nextMetadata = DateTime.MinValue; }
         } catch (Exception) { }
     }
-    private async void WriteAlrozaStatusAsync(string source)
+    private async void FetchAlrozaStatusAsync(string source)
     {
         int generation=mediaGeneration;
         // At most one status fetch runs per media generation, and none runs before
@@ -150,7 +150,7 @@ internal partial class App {
         catch (Exception) { }
         finally { tagQueueBusy = false; }
     }
-    private async void WriteLocalMetadataAsync(string source, int generation) {
+    private async void ReadLocalMetadataAsync(string source, int generation) {
         try {
             TagDocument document = await Task.Run<TagDocument>(delegate{return MediaTags.Read(source);});
             // Tags are read off the UI thread, so by the time they arrive the user may have moved

@@ -122,22 +122,21 @@ partial class App {
                 // through a disc folder match above.
                 Add(Directory.EnumerateFiles(path).Where(p=>Audio.Contains(Path.GetExtension(p).ToLowerInvariant())||Video.Contains(Path.GetExtension(p).ToLowerInvariant())||Images.Contains(Path.GetExtension(p).ToLowerInvariant())||MediaSources.IsPlaylist(p)));
             } else {
-                var subtitleExtension=Path.GetExtension(path).ToLowerInvariant();
                 // A local subtitle file attaches to the current item instead of being queued.
                 // Paths containing "://" are treated as URLs and skip these local checks.
-                if(!path.Contains("://")&&MediaCatalog.Subtitles.Contains(subtitleExtension)){
+                if(!path.Contains("://")&&MediaCatalog.Subtitles.Contains(extension)){
                     if(current>=0)vlc.Subtitle(path);else Text("Status","Opnaðu myndskeið áður en skjátexta er bætt við.");
                     continue;
                 }
-                if(!path.Contains("://")&&subtitleExtension==".cda"){
+                if(!path.Contains("://")&&extension==".cda"){
                     var number=Regex.Match(Path.GetFileNameWithoutExtension(path),@"\d+");
                     // The first run of digits in the file name becomes the disc track. For
                     // example, "Track03.cda" gives "#3". With no digits, the whole disc is queued.
                     tracks.Add(new Track{Source=MediaCatalog.DiscUri("cdda",Path.GetPathRoot(Path.GetFullPath(path)))+(number.Success?"#"+int.Parse(number.Value):"")});continue;
                 }
-                if(!path.Contains("://")&&(subtitleExtension==".iso"||subtitleExtension==".ifo")) {
+                if(!path.Contains("://")&&(extension==".iso"||extension==".ifo")) {
                     // An ISO is opened by its own path, while an IFO opens its containing folder.
-                    tracks.Add(new Track{Source=MediaCatalog.DiscUri("dvd",subtitleExtension==".iso"?path:Path.GetDirectoryName(Path.GetFullPath(path)))});continue;
+                    tracks.Add(new Track{Source=MediaCatalog.DiscUri("dvd",extension==".iso"?path:Path.GetDirectoryName(Path.GetFullPath(path)))});continue;
                 }
                 foreach(var item in MediaSources.ExpandLocal(path)) tracks.Add(new Track{Source=item});
             }
@@ -213,7 +212,7 @@ partial class App {
         Text("StageTrack",tracks[index].Name);
         Text("HeroTitle",tracks[index].Name);
         Text("HeroDetail",tracks[index].Detail);
-        if(tracks[index].Kind=="STREYMI")WriteStreamNoticeAsync(tracks[index].Source);
+        if(tracks[index].Kind=="STREYMI")FetchStreamHeadersAsync(tracks[index].Source);
         if(stillImage) {
             Text("NowState","Mynd til sýnis");
             Text("HeroTime","Mynd · veldu næsta miðil til að halda áfram");

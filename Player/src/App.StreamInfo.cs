@@ -92,10 +92,10 @@ partial class App {
   if(current<0 || current>=tracks.Count || DateTime.UtcNow<nextMetadata)return;nextMetadata=DateTime.UtcNow.AddSeconds(1);
   // Local tags are requested once per media generation. After that, only the player's metadata is
   // applied.
-  if(tracks[current].Kind!="STREYMI"){if(!localInfoRequested){localInfoRequested=true;WriteLocalMetadataAsync(tracks[current].Source,mediaGeneration);}ApplyLocalInfo(vlc.Metadata());return;}
+  if(tracks[current].Kind!="STREYMI"){if(!localInfoRequested){localInfoRequested=true;ReadLocalMetadataAsync(tracks[current].Source,mediaGeneration);}ApplyLocalInfo(vlc.Metadata());return;}
   // Stream metadata is read only while the player is playing or paused.
   int state=VLC.libvlc_media_player_get_state(vlc.Player);if(state!=VLC.libvlc_state_playing&&state!=VLC.libvlc_state_paused)return;
-  try{WriteAlrozaStatusAsync(tracks[current].Source);ApplyStreamInfo(vlc.Metadata());}catch(Exception){}
+  try{FetchAlrozaStatusAsync(tracks[current].Source);ApplyStreamInfo(vlc.Metadata());}catch(Exception){}
  }
  void ApplyStreamInfo(StreamSnapshot snapshot) {
   if(current<0 || current>=tracks.Count)return;

@@ -57,7 +57,7 @@ public static class CueSheet
     public static string[] Parse(string text, string origin)
     {
         var items = new List<CueItem>();
-        string source = "", album = "", performer = "", title = "";
+        string source = "", albumPerformer = "", performer = "", title = "";
         int track = 0;
         bool audio = false;
         // An absolute non-file origin is treated as remote, so FILE names resolve against its URL
@@ -85,12 +85,12 @@ public static class CueSheet
                 track = int.Parse(file.Groups[1].Value); audio = file.Groups[2].Value.Equals("AUDIO", StringComparison.OrdinalIgnoreCase);
                 // A track's performer defaults to the album performer until the track gives its
                 // own PERFORMER line.
-                title = ""; performer = album;
+                title = ""; performer = albumPerformer;
             }
             else if (value.StartsWith("PERFORMER ", StringComparison.OrdinalIgnoreCase))
             {
                 // A PERFORMER before the first TRACK is the album performer.
-                if (track == 0) album = Value(value.Substring(10)); else performer = Value(value.Substring(10));
+                if (track == 0) albumPerformer = Value(value.Substring(10)); else performer = Value(value.Substring(10));
             }
             else if (value.StartsWith("TITLE ", StringComparison.OrdinalIgnoreCase))
             {

@@ -72,7 +72,7 @@ public class MediaInfoEditor : Window
         tabs.SetResourceReference(ForegroundProperty, "SkinText");
         tabs.Template = (ControlTemplate)System.Windows.Markup.XamlReader.Parse("<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' TargetType='TabControl'><DockPanel><TabPanel DockPanel.Dock='Top' IsItemsHost='True' Margin='0,0,0,5'/><ContentPresenter ContentSource='SelectedContent'/></DockPanel></ControlTemplate>");
         var tabStyle = new Style(typeof(TabItem));
-        tabStyle.Setters.Add(new System.Windows.Setter(ForegroundProperty, windowBrush(owner, "SkinMuted")));
+        tabStyle.Setters.Add(new System.Windows.Setter(ForegroundProperty, WindowBrush(owner, "SkinMuted")));
         tabStyle.Setters.Add(new System.Windows.Setter(TemplateProperty, (ControlTemplate)System.Windows.Markup.XamlReader.Parse("<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' TargetType='TabItem'><Border x:Name='Tab' Background='{DynamicResource SkinPanel}' BorderBrush='{DynamicResource SkinBorder}' BorderThickness='1' CornerRadius='9' Margin='0,0,8,0' Padding='15,10'><ContentPresenter ContentSource='Header' TextElement.Foreground='{DynamicResource SkinMuted}'/></Border><ControlTemplate.Triggers><Trigger Property='IsSelected' Value='True'><Setter TargetName='Tab' Property='Background' Value='{DynamicResource SkinSelection}'/><Setter TargetName='Tab' Property='BorderBrush' Value='{DynamicResource SkinAccent}'/></Trigger><Trigger Property='IsMouseOver' Value='True'><Setter TargetName='Tab' Property='Opacity' Value='0.8'/></Trigger></ControlTemplate.Triggers></ControlTemplate>")));
         tabs.ItemContainerStyle = tabStyle;
         root.Children.Add(tabs);
@@ -158,7 +158,7 @@ public class MediaInfoEditor : Window
         };
     }
 
-    static System.Windows.Media.Brush windowBrush(Window owner, string key)
+    static System.Windows.Media.Brush WindowBrush(Window owner, string key)
     {
         // Read once when the style is built, falling back to white if the owner has no such brush;
         // this setter does not follow later skin changes.
@@ -182,14 +182,14 @@ public class MediaInfoEditor : Window
         Document = document; DraftCover = document.Cover; CoverChanged = false;
         // Fallback positions into the stream snapshot for fields the file itself does not supply;
         // a key with a value in the document always wins over the snapshot.
-        var technical = new Dictionary<string, int> {
+        var snapshotSlots = new Dictionary<string, int> {
             { "Title", 0 }, { "Performers", 1 }, { "Album", 4 }, { "Year", 8 }, { "Genres", 2 }, { "Track", 5 }, { "TrackCount", 17 }, { "Disc", 24 }, { "DiscCount", 25 }, { "Publisher", 13 }, { "Copyright", 3 }, { "AlbumArtists", 23 }, { "Comment", 6 }
         };
         foreach (var pair in Fields)
         {
             string value; int part;
             // A field with neither a document value nor a snapshot position becomes empty text.
-            pair.Value.Text = document.Values.TryGetValue(pair.Key, out value) ? value : technical.TryGetValue(pair.Key, out part) ? snapshot.At(part) : "";
+            pair.Value.Text = document.Values.TryGetValue(pair.Key, out value) ? value : snapshotSlots.TryGetValue(pair.Key, out part) ? snapshot.At(part) : "";
             pair.Value.IsReadOnly = !document.CanEdit;
         }
         // A cover that fails to decode leaves the previous image in place instead of failing the
