@@ -307,13 +307,12 @@ partial class App {
         // and the item is reloaded at the same position.
         if(shouldShowVisual&&activeVisual!="none") {
             if(VLC.libvlc_video_get_track_count(vlc.Player)>0&&current>=0&&current<tracks.Count) {
-                var resumeAt=position;
                 ConfigureEngine("none");vlc.Load(tracks[current].Source);
-                pendingPosition=Math.Max(0,resumeAt);
+                pendingPosition=Math.Max(0,position);
                 return;
             } else {
                 // The height is at least 1 so the ratio string never has a zero denominator.
-                var size=panel.ClientSize;var aspect=size.Width+":"+Math.Max(1,panel.ClientSize.Height);
+                var aspect=panel.ClientSize.Width+":"+Math.Max(1,panel.ClientSize.Height);
                 if(lastAspect!=aspect){vlc.Aspect(aspect);lastAspect=aspect;}
             }
         }

@@ -60,7 +60,7 @@ partial class App {
 
  string UpdateDirectory { get { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),"AppData","Local","Alroza Spilarinn","Updates"); } }
  string DisabledFile { get { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),"AppData","Local","Alroza Spilarinn","UserData","updates-disabled"); } }
- bool AutoUpdates { get { var checkValue=Get<CheckBox>("AutoUpdate").IsChecked; return checkValue.GetValueOrDefault(); } }
+ bool AutoUpdates { get { return Get<CheckBox>("AutoUpdate").IsChecked.GetValueOrDefault(); } }
  void InitUpdates() {
   CheckBox check=Get<CheckBox>("AutoUpdate");check.IsChecked=!System.IO.File.Exists(DisabledFile);
   // The folder is created before either branch because disabling writes the marker file there.

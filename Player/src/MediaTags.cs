@@ -70,9 +70,8 @@ public static class MediaTags {
     var type = typeof(Tag).GetProperty(field.Key).PropertyType;
     text = (text ?? "").Trim();
     if (type == typeof(string[])) {
-      var items = text.Split(new []{';'}, StringSplitOptions.RemoveEmptyEntries)
+      return text.Split(new []{';'}, StringSplitOptions.RemoveEmptyEntries)
         .Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
-      return items;
     }
     if (type == typeof(uint)) {
       uint n = 0;
