@@ -22,7 +22,7 @@ partial class App {
   try {
    window.Show();window.UpdateLayout();PumpVideoTest();window.Hide();
    if(visualMode!="none" || activeVisual!="none" || (string)((ComboBoxItem)Get<ComboBox>("VisualMode").SelectedItem).Tag!="none")throw new Exception("Visual FX must default to off");
-   string wav=System.IO.Path.Combine(System.IO.Path.GetDirectoryName(report),"native04-probe.wav");
+   string wav=System.IO.Path.Combine(System.IO.Path.GetDirectoryName(report),"self-test-probe.wav");
    // This writes a 3-second silent probe: mono, 16-bit, 22050 Hz gives 44100 bytes a second, and
    // 132300 bytes is 3 s. That is why the length check below expects 3000 ms. The RIFF size field
    // is the data size plus the 36 header bytes that follow it.
@@ -123,7 +123,7 @@ partial class App {
   byte[] bytes=null;System.Net.WebClient client=new System.Net.WebClient();client.Headers.Add("User-Agent","Alroza Spilarinn");
   // The candidate paths are tried in order, and the first successful download wins.
   if(!string.IsNullOrWhiteSpace(primary))foreach(string path in new[]{"","box","cover","mynd"}){
-   try{string suffix=path=="box"&&(primary.Contains("xA14Od06")||primary.Contains("A14Od06"))?"5/5":"";bytes=await client.DownloadDataTaskAsync(new Uri(StreamMetadataClient.Artwork(primary,path)+suffix));break;}catch(Exception){bytes=null;}
+   try{string suffix=path=="box"&&primary.Contains("A14Od06")?"5/5":"";bytes=await client.DownloadDataTaskAsync(new Uri(StreamMetadataClient.Artwork(primary,path)+suffix));break;}catch(Exception){bytes=null;}
   }
   if(bytes==null && !string.IsNullOrWhiteSpace(artwork)) {
    try{bytes=await client.DownloadDataTaskAsync(new Uri(StreamMetadataClient.Artwork(artwork)));}catch(Exception){bytes=null;}
