@@ -19,8 +19,6 @@ using System.Windows.Media.Effects;
 
 internal partial class App
 {
-    private const int EndedState = 6;
-
     private void EditPanelLayout()
     {
         if (!creatorMode) return;
@@ -193,7 +191,7 @@ internal partial class App
         if (sleepAt != DateTime.MinValue && DateTime.UtcNow >= sleepAt) { sleepAt = DateTime.MinValue; loopSection = false; VLC.libvlc_media_player_set_pause(vlc.Player, 1); Text("Status", "Svefntíminn er liðinn. Spilun sett í hlé."); }
         // The loop also restarts at the end of the media: an ended player has to reload the source
         // before seeking back to A. Clearing "ended" stops normal end-of-track handling.
-        if (loopSection && loopStart >= 0 && loopEnd > loopStart && (vlc.Time >= loopEnd || VLC.libvlc_media_player_get_state(vlc.Player) == EndedState)) { if (VLC.libvlc_media_player_get_state(vlc.Player) == EndedState) vlc.Load(tracks[current].Source); vlc.Seek(loopStart); ended = false; }
+        if (loopSection && loopStart >= 0 && loopEnd > loopStart && (vlc.Time >= loopEnd || VLC.libvlc_media_player_get_state(vlc.Player) == VLC.libvlc_state_ended)) { if (VLC.libvlc_media_player_get_state(vlc.Player) == VLC.libvlc_state_ended) vlc.Load(tracks[current].Source); vlc.Seek(loopStart); ended = false; }
     }
     private void StartExport(bool recording)
     {
