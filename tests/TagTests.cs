@@ -73,4 +73,15 @@ public class TagTests : IDisposable {
             Assert.NotEmpty(document.Error);
         }
     }
+
+    // The playlist's tag queue reads one file after another: a file that can't be read must come
+    // back as a document with its error, not as an exception that ends the queue.
+    [Fact]
+    public void ACorruptFileGivesAnErrorNotAnException() {
+        var broken = Path.Combine(folder, "skemmt.wav");
+        File.WriteAllText(broken, "ekki hljóð");
+        var document = MediaTags.Read(broken);
+        Assert.False(document.CanEdit);
+        Assert.StartsWith("Ekki tókst að lesa lagaupplýsingar", document.Error);
+    }
 }
