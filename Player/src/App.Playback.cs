@@ -146,7 +146,7 @@ partial class App {
 
     void Open() {
         var dialog=new Microsoft.Win32.OpenFileDialog{Multiselect=true,Title="Opna miðla eða lagalista",
-            Filter="Allar skrár|*.*|Hljóð|"+string.Join(";",Audio.Select(x=>"*"+x))+"|Myndskeið|"+string.Join(";",Video.Select(x=>"*"+x))+"|Myndir|"+string.Join(";",Images.Select(x=>"*"+x))+"|Skjátextar|"+MediaCatalog.Pattern(MediaCatalog.Subtitles)+"|Diskamyndir|*.iso;*.ifo;*.mpls|Lagalistar|*.m3u;*.m3u8;*.pls;*.xspf;*.vlc;*.cue;*.asx;*.wpl"};
+            Filter="Allar skrár|*.*|Hljóð|"+string.Join(";",Audio.Select(x=>"*"+x))+"|Myndskeið|"+string.Join(";",Video.Select(x=>"*"+x))+"|Myndir|"+string.Join(";",Images.Select(x=>"*"+x))+"|Skjátextar|"+MediaCatalog.Pattern(MediaCatalog.Subtitles)+"|Diskamyndir|*.iso;*.ifo;*.mpls|"+MediaCatalog.PlaylistFilter};
         // start is the index of the first newly added item, so playback begins with the first one
         // picked.
         if(dialog.ShowDialog(window)==true){var start=tracks.Count;Add(dialog.FileNames);Play(start);}
@@ -371,7 +371,7 @@ partial class App {
         if(dialog.ShowDialog(window)==true)vlc.Subtitle(dialog.FileName);
     }
 
-    void Import() { var dialog=new Microsoft.Win32.OpenFileDialog{Filter="Lagalistar|*.m3u;*.m3u8;*.pls;*.xspf;*.vlc;*.cue;*.asx;*.wpl|Allar skrár|*.*"};if(dialog.ShowDialog(window)==true)Add(new[]{dialog.FileName}); }
+    void Import() { var dialog=new Microsoft.Win32.OpenFileDialog{Filter=MediaCatalog.PlaylistFilter+"|Allar skrár|*.*"};if(dialog.ShowDialog(window)==true)Add(new[]{dialog.FileName}); }
     /// <summary>
     /// Sources are written as queued, with relative or absolute paths and URLs unchanged, under a
     /// UTF-8 #EXTM3U header.
